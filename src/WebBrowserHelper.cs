@@ -47,13 +47,13 @@ namespace googlemapfixer
         public static void FixBrowserVersion(string appName, int ieVer, bool b_x64)
         {
             // Appends ".exe" because the emulation value is keyed by the process file name. The
-            // x64 flag is passed through but never chooses a different key path.
-            FixBrowserVersion_Internal(Registry.LocalMachine, appName + ".exe", ieVer, b_x64);
+            // x64 flag opens the 64-bit registry view, which 64-bit processes read.
+            FixBrowserVersion_Internal(b_x64 ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64) : Registry.LocalMachine, appName + ".exe", ieVer, b_x64);
         }
 
         public static void UnFixBrowserVersion(string appName, bool b_x64)
         {
-            UnFixBrowserVersion_Internal(Registry.LocalMachine, appName + ".exe", b_x64);
+            UnFixBrowserVersion_Internal(b_x64 ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64) : Registry.LocalMachine, appName + ".exe", b_x64);
         }
         /// <summary>
         /// Throws if the key does not exist (Key is null), and also if the value is absent, since
@@ -99,11 +99,11 @@ namespace googlemapfixer
                     Key.SetValue(appName, ieVer);
                 }
             }
-            catch (Exception ex)
+            catch (NullReferenceException)
             {
-                // The key returned by CreateSubKey is not disposed. The key is reopened for
+                // The key returned by CreateSubKey is closed at once. The key is reopened for
                 // writing instead.
-                rootkey.CreateSubKey(regkey);
+                rootkey.CreateSubKey(regkey).Dispose();
                 using (RegistryKey Key = rootkey.OpenSubKey(regkey, true))
                 {
                     Key.SetValue(appName, ieVer);

@@ -71,7 +71,7 @@ namespace googlemapfixer.Tests
         [Fact]
         public void UnregisterDeletesValueAndFailsWhenMissing()
         {
-            RunMain("Maps", "r");
+            RunMain("Maps", "X");
 
             Assert.Contains("Process successful", RunMain("Maps", "u", "X"));
             Assert.Null(Emulation("Maps.exe"));
