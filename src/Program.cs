@@ -4,7 +4,7 @@ namespace googlemapfixer
 
     internal class Program
     {
-        private static bool checkparameter1(string s)
+        private static bool checkaction(string s)
         {
             if (s == "r" || s == "u")
             {
@@ -13,7 +13,7 @@ namespace googlemapfixer
             return false;
         }
 
-        private static bool checkparameter2(string s)
+        private static bool checkbitness(string s)
         {
             if (s == "x" || s == "X")
             {
@@ -24,11 +24,11 @@ namespace googlemapfixer
 
         private static bool checkparameter(string s)
         {
-            if (checkparameter1(s))
+            if (checkaction(s))
             {
                 return true;
             }
-            return checkparameter2(s);
+            return checkbitness(s);
         }
 
         private static void PrintUsage()
@@ -103,7 +103,7 @@ namespace googlemapfixer
                     // When only one option is given, the missing counterpart is filled in. A
                     // bitness letter is paired with "r", and an action letter is paired with "x"
                     // (not 64-bit).
-                    if (!checkparameter1(args[1]))
+                    if (!checkaction(args[1]))
                     {
                         paras[2] = "r";
                     }
@@ -147,7 +147,7 @@ namespace googlemapfixer
             var x = false;
             //check parameter 1 is x or X
             var Register = true;
-            if (checkparameter2(param[1]))
+            if (checkbitness(param[1]))
             {
                 if (param[1] == "X")
                 {
@@ -160,7 +160,7 @@ namespace googlemapfixer
             }
             else
             {
-                if (checkparameter2(param[2]))
+                if (checkbitness(param[2]))
                 {
                     if (param[2] == "X")
                     {
