@@ -144,14 +144,14 @@ namespace googlemapfixer
         private static void process(string[] param)
         {
             var AppName = param[0];
-            var x = false;
+            var x64 = false;
             //check parameter 1 is x or X
             var Register = true;
             if (checkbitness(param[1]))
             {
                 if (param[1] == "X")
                 {
-                    x = true;
+                    x64 = true;
                 }
                 if (param[2] == "u")
                 {   //Register = false means unregister;
@@ -164,7 +164,7 @@ namespace googlemapfixer
                 {
                     if (param[2] == "X")
                     {
-                        x = true;
+                        x64 = true;
                     }
 
                     if (param[1] == "u")
@@ -179,11 +179,11 @@ namespace googlemapfixer
                 {
                     var version = WebBrowserHelper.GetBrowserVersion();
                     Console.WriteLine($"IE max version: {version}");
-                    WebBrowserHelper.FixBrowserVersion(AppName, x);
+                    WebBrowserHelper.FixBrowserVersion(AppName, x64);
                 }
                 else
                 {
-                    WebBrowserHelper.UnFixBrowserVersion(AppName, x);
+                    WebBrowserHelper.UnFixBrowserVersion(AppName, x64);
                 }
                 Console.WriteLine($"Process successful");
             }
