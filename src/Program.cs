@@ -71,7 +71,7 @@ namespace googlemapfixer
             // An action or bitness letter in the first position means the app name was left out.
             if (checkparameter(args[0]))
             {
-                Console.WriteLine($"Appname must be specified");
+                Console.WriteLine("Appname must be specified");
                 return;
             }
             // Only slots 0 to 2 are used. In every path that reaches the duplicate check, slots 1
@@ -185,7 +185,7 @@ namespace googlemapfixer
                 {
                     WebBrowserHelper.UnFixBrowserVersion(AppName, x64);
                 }
-                Console.WriteLine($"Process successful");
+                Console.WriteLine("Process successful");
             }
             catch (Exception ex)
             {
