@@ -67,11 +67,11 @@ namespace googlemapfixer
             // paths are case-insensitive, so the resulting key is the same.
             if (Environment.Is64BitOperatingSystem)
             {
-                regkey = @"SOFTWARE\\Microsoft\\Internet Explorer\\MAIN\\FeatureControl\\FEATURE_BROWSER_EMULATION";
+                regkey = @"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION";
             }
             else
             {
-                regkey = @"SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION";
+                regkey = @"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION";
             }
             using (RegistryKey Key = rootkey.OpenSubKey(regkey, true))
             {
@@ -84,11 +84,11 @@ namespace googlemapfixer
             string regkey="";
             if (Environment.Is64BitOperatingSystem)
             {
-                regkey = @"SOFTWARE\\Microsoft\\Internet Explorer\\MAIN\\FeatureControl\\FEATURE_BROWSER_EMULATION";
+                regkey = @"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION";
             }
             else
             {
-                regkey = @"SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION";
+                regkey = @"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION";
             }
             try
             {
